@@ -93,7 +93,7 @@ namespace UnityEngine
                     copy.Add(CopyValue(item, false));
                 return copy;
             }
-            if (!own && (value.GetType().Attributes & TypeAttributes.Serializable) == 0)
+            if (!own && !value.GetType().IsDefined(typeof(SerializableAttribute), false))
                 return value;
             object clone = MemberwiseCloneMethod.Invoke(value, null);
             for (Type t = value.GetType(); t != null && t != typeof(Component) && t != typeof(object); t = t.BaseType)
