@@ -148,7 +148,6 @@ namespace Jotunn.Managers
                     continue;
                 db.m_items.Add(item.ItemPrefab);
                 Recipe recipe = ScriptableObject.CreateInstance<Recipe>();
-                recipe.name = "Recipe_" + item.ItemPrefab.name;
                 recipe.m_item = item.ItemDrop;
                 recipe.m_craftingStation = item.Config.CraftingStation;
                 recipe.m_minStationLevel = item.Config.MinStationLevel;

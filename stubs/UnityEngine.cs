@@ -23,16 +23,12 @@ namespace UnityEngine
             set { _name = value; }
         }
 
-        /// <summary>A copy of the object; for a GameObject its children and components too.</summary>
-        public static T Instantiate<T>(T original) where T : Object
+        /// <summary>A copy of the game object with its children and components, named "(Clone)".</summary>
+        public static GameObject Instantiate(GameObject original)
         {
-            if (original is GameObject go)
-            {
-                GameObject copy = CloneTree(go);
-                copy.name = go.name + "(Clone)";
-                return (T)(Object)copy;
-            }
-            return (T)CopyValue(original, true);
+            GameObject copy = CloneTree(original);
+            copy.name = original.name + "(Clone)";
+            return copy;
         }
 
         /// <summary>A copy under the parent, keeping the original's local position, rotation and scale.</summary>
