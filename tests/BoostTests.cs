@@ -4,6 +4,7 @@ using Xunit;
 namespace Tests
 {
     // Settings from the test game's file: spawns 2x, +25% chance, -50% interval; drops 2.5x, +100%; radius 100.
+    [Collection("game")]
     public class BoostTests
     {
         [Fact]

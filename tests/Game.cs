@@ -5,13 +5,17 @@ using DynamicTrophyAttractors;
 using Example;
 using Xunit;
 
-// The plug-in and the game's singletons are static: one game for the whole run, one test at a time.
-[assembly: CollectionBehavior(DisableTestParallelization = true)]
-
 namespace Tests
 {
+    // The plug-in and the game's singletons are static: one game for the whole run, started
+    // before the first test, and one collection, so that tests run one at a time.
+    [CollectionDefinition("game")]
+    public class GameCollection : ICollectionFixture<Game>
+    {
+    }
+
     /// <summary>The example's host, started once with a settings file, its trophies loaded.</summary>
-    public static class Game
+    public class Game
     {
         public static readonly string Folder = Path.Combine(Path.GetTempPath(), "kincatalysts-tests-" + Guid.NewGuid().ToString("N"));
         public static readonly string ConfigDir = Path.Combine(Folder, "BepInEx", "config");

@@ -8,6 +8,7 @@ using Xunit;
 namespace Tests
 {
     // The test game's editor key is F7.
+    [Collection("game")]
     public class HatEditorTests
     {
         private static readonly string OffsetsFile = Path.Combine(Game.ConfigDir, "KinCatalysts_HatOffsets.cfg");

@@ -5,6 +5,7 @@ using Xunit;
 
 namespace Tests
 {
+    [Collection("game")]
     public class HatTests
     {
         [Fact]

@@ -6,6 +6,7 @@ using Xunit;
 
 namespace Tests
 {
+    [Collection("game")]
     public class StartTests
     {
         [Fact]
