@@ -64,7 +64,6 @@ public class ItemDrop : MonoBehaviour
 
         public enum ItemType
         {
-            None,
             Material,
             Helmet,
             Trophy
