@@ -99,14 +99,15 @@ namespace Example
 
             foreach (GameObject item in db.m_items.Except(items))
             {
-                ItemDrop.ItemData.SharedData s = item.GetComponent<ItemDrop>().m_itemData.m_shared;
+                ItemDrop drop = item.GetComponent<ItemDrop>();
+                ItemDrop.ItemData.SharedData s = drop.m_itemData.m_shared;
                 _out.WriteLine("item {0}: \"{1}\", {2}, armor {3} (+{4} per level), max stack {5}, weight {6}",
                     item.name, s.m_name, s.m_itemType, N(s.m_armor), N(s.m_armorPerLevel), s.m_maxStackSize, N(s.m_weight));
                 _out.WriteLine("  description: " + s.m_description);
                 if (s.m_equipStatusEffect != null)
                     _out.WriteLine("  equip effect: {0} \"{1}\", icon {2}", s.m_equipStatusEffect.name, s.m_equipStatusEffect.m_name,
                         s.m_equipStatusEffect.m_icon != null ? s.m_equipStatusEffect.m_icon.name : "none");
-                Recipe recipe = db.m_recipes.Find(r => r.m_item == item.GetComponent<ItemDrop>());
+                Recipe recipe = db.m_recipes.Find(r => r.m_item == drop);
                 if (recipe != null)
                     _out.WriteLine("  recipe: {0} level {1}: {2}", recipe.m_craftingStation, recipe.m_minStationLevel,
                         string.Join(", ", recipe.m_resources.Select(r => string.Format("{0} x{1} (+{2} per level{3})",
