@@ -296,7 +296,9 @@ namespace DynamicTrophyAttractors
             HatOffset o;
             if (!_offsets.TryGetValue(key, out o))
             {
-                o = new HatOffset { key = key };
+                // A new override starts from Default, so opening the editor doesn't move the hat.
+                o = Clone(_offsets[DefaultKey]);
+                o.key = key;
                 _offsets[key] = o;
             }
             return o;
@@ -336,8 +338,8 @@ namespace DynamicTrophyAttractors
             // holds.
             string editKey = (_editThisHat && _currentHatKey != null) ? _currentHatKey : DefaultKey;
             bool specific = editKey != DefaultKey;
-            // Merely opening the editor on a worn hat creates an empty override for it, which then
-            // wins over Default and gets saved on Close.
+            // Merely opening the editor on a worn hat creates an override for it, a copy of
+            // Default, which then wins over Default and gets saved on Close.
             HatOffset o = GetOrCreate(editKey);
 
             GUILayout.Space(4f);

@@ -273,11 +273,10 @@ namespace DynamicTrophyAttractors
                 if (spawn == null || spawn.m_prefab == null) continue;
                 string prefabName = spawn.m_prefab.name;
                 
-                foreach (var pair in Plugin.CreatureToStatusEffect)
+                foreach (var pair in Plugin.CreatureToStatusEffect.OrderByDescending(p => p.Key.Length))
                 {
-                    // Matching is by name prefix, and the first dictionary entry that matches
-                    // wins. The break statements below stop the loop at that entry, even when it
-                    // is then skipped.
+                    // Matching is by name prefix, and the longest key that matches wins. The break
+                    // statements below stop the loop at that entry, even when it is then skipped.
                     if (prefabName.StartsWith(pair.Key, StringComparison.OrdinalIgnoreCase))
                     {
                         StatusEffect requiredEffect = pair.Value;
@@ -355,7 +354,7 @@ namespace DynamicTrophyAttractors
             // compared against the creature keys derived from the trophy names.
             string instancePrefabName = __instance.gameObject.name.Replace("(Clone)", "").Trim();
 
-            foreach (var pair in Plugin.CreatureToStatusEffect)
+            foreach (var pair in Plugin.CreatureToStatusEffect.OrderByDescending(p => p.Key.Length))
             {
                 string creatureKeyword = pair.Key;
                 StatusEffect requiredEffect = pair.Value;
@@ -364,8 +363,8 @@ namespace DynamicTrophyAttractors
                 {
                     if (requiredEffect == null) break;
 
-                    // This is a return rather than a break, so only the first matching key is ever
-                    // considered. Unlike the spawn patch, this check is limited by
+                    // This is a return rather than a break, so only the longest matching key is
+                    // ever considered. Unlike the spawn patch, this check is limited by
                     // AttractionRadius.
                     if (!IsAnyPlayerBoosting(__instance.transform.position, requiredEffect)) return;
 

@@ -29,6 +29,20 @@ namespace Tests
         }
 
         [Fact]
+        public void VariantIsBoostedByItsOwnHatOnly()
+        {
+            // "BoarBrute" starts with "Boar", which comes before it in the plug-in's map.
+            Game.Call("RegisterAttractorHat", "TrophyBoar", "BoarBrute", ObjectDB.instance.GetItemPrefab("TrophyBoar").GetComponent<ItemDrop>());
+            Game.Run("load");
+            string run = Game.Run("equip Hat_BoarBrute", "spawn BoarBrute 10 2 100", "kill BoarBrute 10 2");
+            Assert.Contains("went by: chance 35, max 4, interval 50\n", run);
+            Assert.Contains("drops: TrophyBoarBrute 2, LeatherScraps 1, TrophyBoarBrute 3\n", run);
+            run = Game.Run("equip Hat_Boar", "spawn BoarBrute 10 2 100", "kill BoarBrute 10 2", "unequip");
+            Assert.Contains("went by: chance 10, max 2, interval 100\n", run);
+            Assert.Contains("drops: TrophyBoarBrute 2, LeatherScraps 1\n", run);
+        }
+
+        [Fact]
         public void RadiusZeroReachesAnyDistance()
         {
             float radius = Plugin.AttractionRadius.Value;
