@@ -268,12 +268,15 @@ namespace DynamicTrophyAttractors
             // restored, so a stale snapshot can never overwrite values on a later call.
             originalValues.Clear();
 
+            // Longest key first, sorted once for the whole list.
+            var creatureKeys = Plugin.CreatureToStatusEffect.OrderByDescending(p => p.Key.Length).ToList();
+
             foreach (var spawn in spawners)
             {
                 if (spawn == null || spawn.m_prefab == null) continue;
                 string prefabName = spawn.m_prefab.name;
                 
-                foreach (var pair in Plugin.CreatureToStatusEffect.OrderByDescending(p => p.Key.Length))
+                foreach (var pair in creatureKeys)
                 {
                     // Matching is by name prefix, and the longest key that matches wins. The break
                     // statements below stop the loop at that entry, even when it is then skipped.
