@@ -20,7 +20,7 @@ namespace DynamicTrophyAttractors
 
         public static ConfigFile CustomConfig;
         // Configuration Bindings
-        public static ConfigEntry<float> SpawnChanceMultiplier;
+        public static ConfigEntry<float> SpawnMultiplier;
         public static ConfigEntry<float> SpawnChanceFlatBonus;
         public static ConfigEntry<float> SpawnIntervalReduction;
         public static ConfigEntry<float> TrophyDropMultiplier;
@@ -47,7 +47,7 @@ namespace DynamicTrophyAttractors
             CustomConfig = new ConfigFile(Path.Combine(Paths.ConfigPath, "KinCatalysts.cfg"), true);
 
             // General Configs
-            SpawnChanceMultiplier = CustomConfig.Bind("General", "SpawnMultiplier", 2.0f, "Multiplier applied to the maximum number of creatures that can spawn when wearing the matching trophy hat.");
+            SpawnMultiplier = CustomConfig.Bind("General", "SpawnMultiplier", 2.0f, "Multiplier applied to the maximum number of creatures that can spawn when wearing the matching trophy hat.");
             SpawnChanceFlatBonus = CustomConfig.Bind("General", "SpawnChanceFlatBonus", 0.0f, "Flat percentage bonus added to spawn chance (e.g. 25 = +25% chance, capped at 100%). Set to 0 to disable.");
             SpawnIntervalReduction = CustomConfig.Bind("General", "SpawnIntervalReduction", 0.0f, "Percentage the countdown between creature spawns is reduced by when wearing the matching trophy hat (e.g. 25 = spawns come 25% sooner). Set to 0 to disable.");
             TrophyDropMultiplier = CustomConfig.Bind("General", "TrophyDropMultiplier", 2.0f, "Multiplier applied to trophy drop quantities when wearing the matching trophy hat.");
@@ -120,7 +120,7 @@ namespace DynamicTrophyAttractors
             string formattedDisplayName = FormatDisplayName(creaturePrefabName);
 
             // Calculate dynamic formatted stat strings directly from your current config values
-            string spawnMult = $"{SpawnChanceMultiplier.Value:0.#}x";
+            string spawnMult = $"{SpawnMultiplier.Value:0.#}x";
             string spawnFlat = $"+{SpawnChanceFlatBonus.Value:0.#}%";
             string spawnInterval = $"-{SpawnIntervalReduction.Value:0.#}%";
             
@@ -299,7 +299,7 @@ namespace DynamicTrophyAttractors
                         spawn.m_spawnChance = Mathf.Clamp(spawn.m_spawnChance + Plugin.SpawnChanceFlatBonus.Value, 0f, 100f);
                         
                         // Apply multiplier to max spawned count cleanly
-                        spawn.m_maxSpawned = Mathf.Max(1, Mathf.RoundToInt(spawn.m_maxSpawned * Plugin.SpawnChanceMultiplier.Value));
+                        spawn.m_maxSpawned = Mathf.Max(1, Mathf.RoundToInt(spawn.m_maxSpawned * Plugin.SpawnMultiplier.Value));
 
                         // Apply percentage reduction to the spawn countdown interval
                         float reduction = Mathf.Clamp(Plugin.SpawnIntervalReduction.Value, 0f, 100f);

@@ -30,7 +30,7 @@ namespace Tests
             Assert.Equal(25f, Plugin.SpawnChanceFlatBonus.Value);
             Assert.Equal(KeyCode.F7, Plugin.HatEditorToggleKey.Value);
             // "abc" doesn't parse: the default stands, and is what the file keeps.
-            Assert.Equal(2f, Plugin.SpawnChanceMultiplier.Value);
+            Assert.Equal(2f, Plugin.SpawnMultiplier.Value);
             string cfg = File.ReadAllText(Path.Combine(Game.ConfigDir, "KinCatalysts.cfg"));
             Assert.Contains("SpawnChanceFlatBonus = 25", cfg);
             Assert.Contains("ToggleKey = F7", cfg);
