@@ -50,7 +50,7 @@ namespace DynamicTrophyAttractors
         // "Reset" on a hat restores these rather than zeros.
         private static readonly HatOffset[] BuiltinDefaults = new HatOffset[]
         {
-            new HatOffset { key = "__default__", pos = new Vector3(0,0,0), rot = new Vector3(0,0,0), scale = 1f },
+            new HatOffset { key = DefaultKey, pos = new Vector3(0,0,0), rot = new Vector3(0,0,0), scale = 1f },
             new HatOffset { key = "Hat_Lox", pos = new Vector3(0,-0.17858f,-0.15476f), rot = new Vector3(0,0,0), scale = 0.78333f },
             new HatOffset { key = "Hat_Surtling", pos = new Vector3(0,-0.0119f,-0.0031f), rot = new Vector3(0,0,0), scale = 1.43333f },
             new HatOffset { key = "Hat_Neck", pos = new Vector3(0,-0.03f,-0.0119f), rot = new Vector3(-66.42857f,0,0), scale = 1f },
